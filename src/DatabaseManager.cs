@@ -22,7 +22,7 @@ internal sealed class StoredEvent
 
 internal static class DatabaseManager
 {
-    private static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VELSANOR");
+    internal static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VELSANOR");
 
     private static readonly string DatabasePath = Path.Combine(DataFolder, "VELSANOR.db");
 

@@ -46,7 +46,7 @@ namespace VELSANOR
             RefreshResults();
         }
 
-        private static void PopulateMonths(ComboBox comboBox)
+        internal static void PopulateMonths(ComboBox comboBox)
         {
             comboBox.Items.Clear();
             for (int month = 1; month <= 12; month++)
@@ -57,7 +57,7 @@ namespace VELSANOR
             }
         }
 
-        private static void PopulateDays(ComboBox comboBox, int month, int preferredDay)
+        internal static void PopulateDays(ComboBox comboBox, int month, int preferredDay)
         {
             comboBox.Items.Clear();
             // Year 2000 is a leap year, so February always offers 29 days and a Feb 29 entry can

@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace VELSANOR;
+
+/// <summary>
+/// The month calendar and the menu that opens every other window. Colours come from ThemeManager's
+/// keys by resource reference, so a theme switch repaints the calendar without a rebuild.
+/// </summary>
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Always the first day of the shown month.
+    /// </summary>
+    private DateTime _displayedMonth = new(DateTime.Today.Year, DateTime.Today.Month, 1);
+
+    /// <summary>
+    /// Loaded from the database by ReloadEvents; moving between months only redraws from this list.
+    /// </summary>
+    private List<StoredEvent> _events = new();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        ReloadEvents();
+    }
+
+    private void ReloadEvents()
+    {
+        _events = DatabaseManager.GetAllEvents();
+        RenderCalendar();
+    }
+
+    private void RenderCalendar()
+    {
+        MonthTitleText.Text = _displayedMonth.ToString("MMMM yyyy");
+        DayGrid.Children.Clear();
+
+        // DayOfWeek has Sunday as 0; adding 6 mod 7 makes Monday column 0, as in the printed
+        // calendar.
+        int firstColumn = ((int)_displayedMonth.DayOfWeek + 6) % 7;
+        int daysInMonth = DateTime.DaysInMonth(_displayedMonth.Year, _displayedMonth.Month);
+
+        for (int position = 0; position < 42; position++)
+        {
+            int day = position - firstColumn + 1;
+            bool weekend = position % 7 >= 5;
+            DateTime? date = day >= 1 && day <= daysInMonth
+                ? new DateTime(_displayedMonth.Year, _displayedMonth.Month, day)
+                : null;
+            DayGrid.Children.Add(CreateDayCell(date, weekend));
+        }
+    }
+
+    /// <summary>
+    /// A null date is a blank cell before or after the month. Only the shown year's dates exist, so
+    /// a 29 February event appears in leap years alone.
+    /// </summary>
+    private Border CreateDayCell(DateTime? date, bool weekend)
+    {
+        bool isToday = date == DateTime.Today;
+        var cell = new Border
+        {
+            BorderThickness = new Thickness(isToday ? 2 : 0.5),
+            Padding = new Thickness(4)
+        };
+        cell.SetResourceReference(
+            Border.BackgroundProperty,
+            isToday ? "ThemeCalendarTodayBrush" : weekend ? "ThemeCalendarWeekendBrush" : "ThemeCalendarWeekdayBrush");
+        cell.SetResourceReference(
+            Border.BorderBrushProperty,
+            isToday ? "ThemeCalendarTodayBorderBrush" : "ThemeBadgeBorderBrush");
+
+        if (date is not DateTime cellDate)
+        {
+            return cell;
+        }
+
+        var panel = new StackPanel();
+        var dayNumber = new TextBlock
+        {
+            Text = cellDate.Day.ToString(CultureInfo.CurrentCulture),
+            FontWeight = FontWeights.Bold
+        };
+        dayNumber.SetResourceReference(TextBlock.ForegroundProperty, "ThemeBrush17202A");
+        panel.Children.Add(dayNumber);
+
+        foreach (StoredEvent storedEvent in _events
+                     .Where(item => item.Month == cellDate.Month && item.Day == cellDate.Day)
+                     .OrderBy(item => item.Name))
+        {
+            panel.Children.Add(CreateEventMark(storedEvent, cellDate.Year));
+        }
+
+        cell.Child = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = panel
+        };
+        return cell;
+    }
+
+    private Border CreateEventMark(StoredEvent storedEvent, int year)
+    {
+        bool isBirthday = storedEvent.EventType == "Birthday";
+        string text = (isBirthday ? "B: " : "A: ") + storedEvent.Name;
+        // The years reached in the shown year, as the printed calendar shows them; a later start
+        // year adds nothing.
+        if (storedEvent.StartYear is int startYear && startYear <= year)
+        {
+            text += $" ({year - startYear})";
+        }
+
+        var label = new TextBlock
+        {
+            Text = text,
+            FontSize = 12,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        label.SetResourceReference(TextBlock.ForegroundProperty, "ThemeBrush17202A");
+
+        var mark = new Border
+        {
+            Child = label,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(3),
+            Padding = new Thickness(4, 1, 4, 1),
+            Margin = new Thickness(0, 2, 0, 0),
+            Cursor = Cursors.Hand,
+            ToolTip = storedEvent.EventType + ": " + text,
+            Tag = storedEvent
+        };
+        mark.SetResourceReference(
+            Border.BackgroundProperty,
+            isBirthday ? "ThemeBirthdayBadgeBrush" : "ThemeAnniversaryBadgeBrush");
+        mark.SetResourceReference(Border.BorderBrushProperty, "ThemeBadgeBorderBrush");
+        mark.MouseLeftButtonUp += EventMark_MouseLeftButtonUp;
+        return mark;
+    }
+
+    private void EventMark_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is Border { Tag: StoredEvent storedEvent })
+        {
+            ShowDialogAndReload(new EditEventWindow(storedEvent));
+        }
+    }
+
+    /// <summary>
+    /// Opens a window as a dialog of this one and reloads the calendar when it reports a change:
+    /// DialogResult true, or its RecordsChanged flag.
+    /// </summary>
+    private void ShowDialogAndReload(Window window, Func<bool>? recordsChanged = null)
+    {
+        window.Owner = this;
+        if (window.ShowDialog() == true || recordsChanged?.Invoke() == true)
+        {
+            ReloadEvents();
+        }
+    }
+
+    private void PreviousMonthButton_Click(object sender, RoutedEventArgs e)
+    {
+        _displayedMonth = _displayedMonth.AddMonths(-1);
+        RenderCalendar();
+    }
+
+    private void NextMonthButton_Click(object sender, RoutedEventArgs e)
+    {
+        _displayedMonth = _displayedMonth.AddMonths(1);
+        RenderCalendar();
+    }
+
+    private void TodayButton_Click(object sender, RoutedEventArgs e)
+    {
+        _displayedMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        RenderCalendar();
+    }
+
+    private void AddEventMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ShowDialogAndReload(new EditEventWindow());
+    }
+
+    private void SearchMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new SearchEventWindow();
+        ShowDialogAndReload(window, () => window.RecordsChanged);
+    }
+
+    private void DeleteEventMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new DeleteEventWindow();
+        ShowDialogAndReload(window, () => window.RecordsChanged);
+    }
+
+    private void DeleteEntriesByDateMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new DeleteEntriesByDateWindow();
+        ShowDialogAndReload(window, () => window.RecordsChanged);
+    }
+
+    private void DeleteEntriesByDateRangeMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new DeleteEntriesByDateRangeWindow();
+        ShowDialogAndReload(window, () => window.RecordsChanged);
+    }
+
+    private void SettingsMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ShowDialogAndReload(new SettingsWindow());
+    }
+
+    private void LicensingMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ShowDialogAndReload(new LicensingWindow());
+    }
+
+    private void ExitMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}
