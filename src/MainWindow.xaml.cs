@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.Win32;
 
 namespace VELSANOR;
 
@@ -211,6 +212,66 @@ public partial class MainWindow : Window
         ShowDialogAndReload(window, () => window.RecordsChanged);
     }
 
+    private void ExcelReportMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var periodWindow = new ReportPeriodWindow("Excel Report") { Owner = this };
+        if (periodWindow.ShowDialog() != true)
+        {
+            return;
+        }
+
+        var saveDialog = new SaveFileDialog
+        {
+            Title = "Save Excel Report",
+            Filter = "Excel workbook (*.xlsx)|*.xlsx",
+            DefaultExt = ".xlsx",
+            FileName = "VELSANOR Report - " + periodWindow.SelectionDescription
+        };
+        if (saveDialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        try
+        {
+            var occurrences = ExcelExportService.BuildOccurrences(
+                DatabaseManager.GetAllEvents(),
+                periodWindow.StartDate,
+                periodWindow.EndDate);
+            ExcelExportService.Export(saveDialog.FileName, periodWindow.SelectionDescription, occurrences);
+
+            ShowMessage(
+                (occurrences.Count == 1 ? "1 event occurrence was" : $"{occurrences.Count} event occurrences were") +
+                " saved to " + saveDialog.FileName + ".",
+                "Excel Report",
+                MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            ShowMessage("VELSANOR could not save the Excel report.\n\n" + exception.Message, "Excel Report", MessageBoxImage.Error);
+        }
+    }
+
+    private void PrintReportMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var periodWindow = new ReportPeriodWindow("Print Report") { Owner = this };
+        if (periodWindow.ShowDialog() != true)
+        {
+            return;
+        }
+
+        var occurrences = ExcelExportService.BuildOccurrences(
+            DatabaseManager.GetAllEvents(),
+            periodWindow.StartDate,
+            periodWindow.EndDate);
+        PrintReportService.Print(this, periodWindow.SelectionDescription, occurrences);
+    }
+
+    private void PrintCalendarMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        PrintReportService.PrintCalendar(this, _displayedMonth, DatabaseManager.GetAllEvents());
+    }
+
     private void SettingsMenuItem_Click(object sender, RoutedEventArgs e)
     {
         ShowDialogAndReload(new SettingsWindow());
@@ -224,5 +285,10 @@ public partial class MainWindow : Window
     private void ExitMenuItem_Click(object sender, RoutedEventArgs e)
     {
         Close();
+    }
+
+    private void ShowMessage(string message, string caption, MessageBoxImage image)
+    {
+        MessageBox.Show(this, message, caption, MessageBoxButton.OK, image);
     }
 }
