@@ -26,7 +26,12 @@ internal static class DatabaseManager
 
     private static readonly string DatabasePath = Path.Combine(DataFolder, "VELSANOR.db");
 
-    private static string ConnectionString => $"Data Source={DatabasePath}";
+    /// <summary>
+    /// Pooling is off, so no connection keeps the live file open after its using ends:
+    /// ImportDatabase copies a new file over it, and pooled connections would go on reading the old
+    /// one.
+    /// </summary>
+    private static string ConnectionString => $"Data Source={DatabasePath};Pooling=False";
 
     public static void InitializeDatabase()
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -212,6 +213,117 @@ public partial class MainWindow : Window
         ShowDialogAndReload(window, () => window.RecordsChanged);
     }
 
+    private void DeleteAllEntriesMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        int count = DatabaseManager.GetAllEvents().Count;
+        if (count == 0)
+        {
+            ShowMessage("There are no entries to delete.", "Delete All Entries", MessageBoxImage.Information);
+            return;
+        }
+
+        if (!ConfirmWarning(
+                $"Permanently delete ALL {count} entr{(count == 1 ? "y" : "ies")}?\n\nThis cannot be undone.",
+                "Confirm Delete All Entries"))
+        {
+            return;
+        }
+
+        try
+        {
+            int deleted = DatabaseManager.DeleteAllEvents();
+            ReloadEvents();
+            ShowMessage(deleted == 1 ? "1 entry was deleted." : $"{deleted} entries were deleted.", "Delete All Entries", MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            ShowMessage("VELSANOR could not complete the deletion.\n\n" + exception.Message, "Delete All Entries Failed", MessageBoxImage.Error);
+        }
+    }
+
+    private void ImportRecordsMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var openDialog = new OpenFileDialog
+        {
+            Title = "Import Records from Excel",
+            Filter = "Excel workbook (*.xlsx)|*.xlsx"
+        };
+        if (openDialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        try
+        {
+            // AddEvents checks every record and the trial limit before it writes, and writes all
+            // of them or none.
+            int imported = DatabaseManager.AddEvents(ExcelImportService.ReadEvents(openDialog.FileName));
+            ReloadEvents();
+            ShowMessage(imported == 1 ? "1 record was imported." : $"{imported} records were imported.", "Import Records from Excel", MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            ShowMessage(exception.Message, "Import Records from Excel", MessageBoxImage.Warning);
+        }
+    }
+
+    private void ImportDatabaseMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var openDialog = new OpenFileDialog
+        {
+            Title = "Import Database",
+            Filter = "VELSANOR database (*.db)|*.db"
+        };
+        if (openDialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        if (!ConfirmWarning(
+                "All current records will be replaced by the records in\n" + openDialog.FileName + "\n\nThis cannot be undone. Import this database?",
+                "Confirm Import Database"))
+        {
+            return;
+        }
+
+        try
+        {
+            DatabaseManager.ImportDatabase(openDialog.FileName);
+            ReloadEvents();
+            ShowMessage("The database was imported.", "Import Database", MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            // A refused or failed import leaves the current database as it was.
+            ShowMessage(exception.Message, "Import Database Failed", MessageBoxImage.Warning);
+        }
+    }
+
+    private void BackUpDatabaseMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var saveDialog = new SaveFileDialog
+        {
+            Title = "Back Up Database",
+            Filter = "VELSANOR database (*.db)|*.db",
+            DefaultExt = ".db",
+            FileName = $"VELSANOR Backup {DateTime.Today:yyyy-MM-dd}"
+        };
+        if (saveDialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        try
+        {
+            File.Copy(DatabaseManager.GetDatabasePath(), saveDialog.FileName, overwrite: true);
+            ShowMessage("The database was backed up to " + saveDialog.FileName + ".", "Back Up Database", MessageBoxImage.Information);
+        }
+        catch (Exception exception)
+        {
+            ShowMessage("VELSANOR could not back up the database.\n\n" + exception.Message, "Back Up Database Failed", MessageBoxImage.Error);
+        }
+    }
+
     private void ExcelReportMenuItem_Click(object sender, RoutedEventArgs e)
     {
         var periodWindow = new ReportPeriodWindow("Excel Report") { Owner = this };
@@ -285,6 +397,14 @@ public partial class MainWindow : Window
     private void ExitMenuItem_Click(object sender, RoutedEventArgs e)
     {
         Close();
+    }
+
+    /// <summary>
+    /// No is the default, so pressing Enter on the warning changes nothing.
+    /// </summary>
+    private bool ConfirmWarning(string message, string caption)
+    {
+        return MessageBox.Show(this, message, caption, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes;
     }
 
     private void ShowMessage(string message, string caption, MessageBoxImage image)

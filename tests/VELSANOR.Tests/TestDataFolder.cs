@@ -27,14 +27,15 @@ internal static class TestDataFolder
 }
 
 /// <summary>
-/// Each test starts from an empty database, unlicensed.
+/// Each test starts from a new, empty database, unlicensed.
 /// </summary>
 public abstract class DatabaseTest
 {
     protected DatabaseTest()
     {
+        Directory.CreateDirectory(DatabaseManager.DataFolder);
+        File.Delete(DatabaseManager.GetDatabasePath());
         DatabaseManager.InitializeDatabase();
-        DatabaseManager.DeleteAllEvents();
         LicensingManager.SetLicensedState(false);
     }
 
