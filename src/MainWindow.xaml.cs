@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace VELSANOR;
@@ -26,10 +27,64 @@ public partial class MainWindow : Window
     /// </summary>
     private List<StoredEvent> _events = new();
 
+    /// <summary>
+    /// The day the calendar and reminders were last brought up to date; the timer compares it
+    /// with DateTime.Today once a minute.
+    /// </summary>
+    private DateTime _currentDay = DateTime.Today;
+
+    private readonly DispatcherTimer _dayChangeTimer = new() { Interval = TimeSpan.FromMinutes(1) };
+
+    /// <summary>
+    /// The list-mode desktop note opened from the View menu, while it is open.
+    /// </summary>
+    private DesktopReminderWindow? _desktopReminderWindow;
+
     public MainWindow()
     {
         InitializeComponent();
+        DarkModeMenuItem.IsChecked = ThemeManager.IsDarkMode;
         ReloadEvents();
+        _dayChangeTimer.Tick += DayChangeTimer_Tick;
+    }
+
+    /// <summary>
+    /// Also runs when the program starts minimized with --startup.
+    /// </summary>
+    private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+    {
+        ShowDuePopupReminders();
+        _dayChangeTimer.Start();
+    }
+
+    private void DayChangeTimer_Tick(object? sender, EventArgs e)
+    {
+        if (DateTime.Today == _currentDay)
+        {
+            return;
+        }
+
+        _currentDay = DateTime.Today;
+        RenderCalendar();
+        foreach (DesktopReminderWindow reminderWindow in Application.Current.Windows.OfType<DesktopReminderWindow>())
+        {
+            reminderWindow.RefreshForDateChange();
+        }
+
+        ShowDuePopupReminders();
+    }
+
+    /// <summary>
+    /// Each event due today opens in its own pop-up and is marked as shown, so it shows once a day.
+    /// </summary>
+    private static void ShowDuePopupReminders()
+    {
+        DateTime today = DateTime.Today;
+        foreach (StoredEvent storedEvent in DatabaseManager.GetDuePopupReminders(today))
+        {
+            new DesktopReminderWindow(storedEvent).Show();
+            DatabaseManager.MarkPopupReminderShown(storedEvent.Id, today);
+        }
     }
 
     private void ReloadEvents()
@@ -382,6 +437,36 @@ public partial class MainWindow : Window
     private void PrintCalendarMenuItem_Click(object sender, RoutedEventArgs e)
     {
         PrintReportService.PrintCalendar(this, _displayedMonth, DatabaseManager.GetAllEvents());
+    }
+
+    /// <summary>
+    /// The note sits on the desktop: it is not modal and has no owner.
+    /// </summary>
+    private void DesktopReminderMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (_desktopReminderWindow is null)
+        {
+            _desktopReminderWindow = new DesktopReminderWindow();
+            _desktopReminderWindow.Closed += (_, _) => _desktopReminderWindow = null;
+            _desktopReminderWindow.Show();
+        }
+
+        _desktopReminderWindow.Activate();
+    }
+
+    private void DarkModeMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            ThemeManager.Apply(!ThemeManager.IsDarkMode);
+        }
+        catch (Exception exception)
+        {
+            // Apply switches the brushes before it saves, so only the saved choice is lost.
+            ShowMessage("VELSANOR could not save the theme setting.\n\n" + exception.Message, "Dark Mode", MessageBoxImage.Warning);
+        }
+
+        DarkModeMenuItem.IsChecked = ThemeManager.IsDarkMode;
     }
 
     private void SettingsMenuItem_Click(object sender, RoutedEventArgs e)
