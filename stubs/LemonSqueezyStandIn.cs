@@ -84,9 +84,7 @@ internal sealed class LemonSqueezyStandIn : IDisposable
         var answer = new Dictionary<string, object?>
         {
             [resultMember] = false,
-            ["error"] = $"license_key not found: {form["license_key"]}",
-            ["license_key"] = null,
-            ["instance"] = null
+            ["error"] = $"license_key not found: {form["license_key"]}"
         };
 
         var body = JsonSerializer.SerializeToUtf8Bytes(answer);
