@@ -506,7 +506,8 @@ internal static class DatabaseManager
             var builder = new SqliteConnectionStringBuilder
             {
                 DataSource = candidatePath,
-                Mode = SqliteOpenMode.ReadOnly
+                Mode = SqliteOpenMode.ReadOnly,
+                Pooling = false
             };
 
             using var connection = new SqliteConnection(builder.ToString());

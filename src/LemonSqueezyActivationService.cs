@@ -5,8 +5,8 @@ namespace VELSANOR;
 
 /// <summary>
 /// Speaks Lemon Squeezy's License API: activate, validate and deactivate, each a form-urlencoded
-/// POST answered with JSON. A false answer or a 4xx status is Rejected; no connection, a timeout or
-/// a 5xx status is Unavailable.
+/// POST answered with JSON. A false answer or any other 4xx status is Rejected; no connection, a timeout,
+/// 407, 408, 429 or a 5xx status is Unavailable.
 /// </summary>
 internal static class LemonSqueezyActivationService
 {
@@ -85,7 +85,7 @@ internal static class LemonSqueezyActivationService
             return Unavailable("Lemon Squeezy did not answer in time.");
         }
 
-        if (status >= 500)
+        if (status >= 500 || status is 407 or 408 or 429)
         {
             return Unavailable($"Lemon Squeezy is unavailable (status {status}).");
         }

@@ -91,6 +91,7 @@ public partial class MainWindow : Window
     {
         _events = DatabaseManager.GetAllEvents();
         RenderCalendar();
+        _desktopReminderWindow?.RefreshForDateChange();
     }
 
     private void RenderCalendar()

@@ -1,12 +1,14 @@
 using System.Buffers.Text;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace VELSANOR;
 
 /// <summary>
 /// Checks the signature of an offline licence key, "&lt;prefix&gt;&lt;payload&gt;.&lt;signature&gt;" with both parts
-/// base64url without padding. The signature is ECDSA P-256 with SHA-256 over the payload bytes
-/// (IEEE P1363 form), made with DorveTra Software's signing key; only its public half is held here.
+/// base64url without padding. The signature is ECDSA P-256 with SHA-256 over the ASCII text before
+/// the full stop, prefix included, so a key signed as one kind can't pass as the other (IEEE P1363
+/// form), made with DorveTra Software's signing key; only its public half is held here.
 /// </summary>
 internal static class OfflineLicenseKeyVerifier
 {
@@ -58,7 +60,8 @@ internal static class OfflineLicenseKeyVerifier
 
         using var publicKey = ECDsa.Create();
         publicKey.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PublicKey), out _);
-        if (!publicKey.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+        byte[] signedText = Encoding.ASCII.GetBytes(licenseKey[..(prefix.Length + parts[0].Length)]);
+        if (!publicKey.VerifyData(signedText, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
         {
             payload = Array.Empty<byte>();
             validationError = "The licence key was not issued by DorveTra Software: its signature does not match.";

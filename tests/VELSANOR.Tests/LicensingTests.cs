@@ -1,5 +1,6 @@
 using System.Buffers.Text;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Xunit;
@@ -119,13 +120,39 @@ public class LicensingTests : DatabaseTest
         Assert.Equal(LemonSqueezyFailureKind.Unavailable, result.FailureKind);
     }
 
-    private static async Task<LemonSqueezyActivationResult> ActivateAgainst(Uri apiBaseAddress, string licenseKey)
+    [Fact]
+    public async Task ALicenceServerAskingForFewerRequestsIsUnavailableNotARejection()
+    {
+        var apiBaseAddress = new Uri($"http://127.0.0.1:{LemonSqueezyStandIn.GetFreePort()}/v1/licenses/");
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(apiBaseAddress.ToString());
+        listener.Start();
+        var answering = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            context.Response.StatusCode = 429;
+            context.Response.Close();
+        });
+
+        var result = await Against(apiBaseAddress, () => LemonSqueezyActivationService.ValidateAsync("TEST-KEY-0003", "instance-1"));
+        await answering;
+
+        Assert.False(result.Success);
+        Assert.Equal(LemonSqueezyFailureKind.Unavailable, result.FailureKind);
+    }
+
+    private static Task<LemonSqueezyActivationResult> ActivateAgainst(Uri apiBaseAddress, string licenseKey)
+    {
+        return Against(apiBaseAddress, () => LemonSqueezyActivationService.ActivateAsync(licenseKey, "VELSANOR - tests"));
+    }
+
+    private static async Task<LemonSqueezyActivationResult> Against(Uri apiBaseAddress, Func<Task<LemonSqueezyActivationResult>> call)
     {
         var realAddress = LemonSqueezyActivationService.ApiBaseAddress;
         LemonSqueezyActivationService.ApiBaseAddress = apiBaseAddress;
         try
         {
-            return await LemonSqueezyActivationService.ActivateAsync(licenseKey, "VELSANOR - tests");
+            return await call();
         }
         finally
         {
@@ -150,8 +177,8 @@ public class LicensingTests : DatabaseTest
     /// </summary>
     private static string Sign(ECDsa signingKey, string prefix, string payloadJson)
     {
-        var payload = Encoding.UTF8.GetBytes(payloadJson);
-        var signature = signingKey.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return prefix + Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(signature);
+        var signedText = prefix + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payloadJson));
+        var signature = signingKey.SignData(Encoding.ASCII.GetBytes(signedText), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+        return signedText + "." + Base64Url.EncodeToString(signature);
     }
 }
