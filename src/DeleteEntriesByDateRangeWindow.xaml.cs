@@ -290,12 +290,11 @@ namespace VELSANOR
                     if (DatabaseManager.DeleteEvent(storedEvent.Id))
                     {
                         deletedCount++;
+                        // Set at once, and the entry dropped from the list, so a later failure
+                        // still leaves the opener and this window knowing of it.
+                        RecordsChanged = true;
+                        _allEvents.Remove(storedEvent);
                     }
-                }
-
-                if (deletedCount > 0)
-                {
-                    RecordsChanged = true;
                 }
 
                 // Reloading from the store shows what actually remains, including any entry whose
@@ -306,6 +305,7 @@ namespace VELSANOR
             }
             catch (Exception ex)
             {
+                RefreshResults();
                 MessageBox.Show("VELSANOR could not complete the deletion.\n\n" + ex.Message, "Delete Entries by Date Range Failed", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

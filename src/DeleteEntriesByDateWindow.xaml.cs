@@ -213,12 +213,11 @@ namespace VELSANOR
                     if (DatabaseManager.DeleteEvent(storedEvent.Id))
                     {
                         deletedCount++;
+                        // Set at once, and the entry dropped from the list, so a later failure
+                        // still leaves the opener and this window knowing of it.
+                        RecordsChanged = true;
+                        _allEvents.Remove(storedEvent);
                     }
-                }
-
-                if (deletedCount > 0)
-                {
-                    RecordsChanged = true;
                 }
 
                 // Reloading from the store shows what is actually left, including entries whose
@@ -229,6 +228,7 @@ namespace VELSANOR
             }
             catch (Exception ex)
             {
+                RefreshResults();
                 MessageBox.Show("VELSANOR could not complete the deletion.\n\n" + ex.Message, "Delete Entries by Date Failed", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

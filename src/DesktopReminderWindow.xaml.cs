@@ -655,7 +655,9 @@ public partial class DesktopReminderWindow : Window
 
     /// <summary>
     /// Returns the first valid calendar date on or after fromDate, ignoring the time of day. A 29
-    /// February event skips non-leap years, so its next date can be several years away.
+    /// February event skips non-leap years, so its next date can be several years away, but never
+    /// more than eight. A date that never exists, such as month 13 or 30 February, gets
+    /// DateTime.MaxValue, which lies past any outlook.
     /// </summary>
     private static DateTime GetNextOccurrenceDate(
         StoredEvent storedEvent,
@@ -663,7 +665,8 @@ public partial class DesktopReminderWindow : Window
     {
         for (int year =
                  fromDate.Year;
-             ;
+             year <=
+             fromDate.Year + 8;
              year++)
         {
             if (storedEvent.Month < 1 ||
@@ -693,6 +696,8 @@ public partial class DesktopReminderWindow : Window
                 return occurrenceDate;
             }
         }
+
+        return DateTime.MaxValue;
     }
 
     private void Note_MouseLeftButtonDown(

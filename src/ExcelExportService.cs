@@ -12,8 +12,8 @@ internal static class ExcelExportService
 
     /// <summary>
     /// One occurrence per event for each year whose date of it falls in the period, both ends
-    /// included. A 29 February event occurs in leap years only. Years is that year less StartYear,
-    /// and null for a later or unknown start year.
+    /// included. A 29 February event occurs in leap years only, and a date that never exists in none.
+    /// Years is that year less StartYear, and null for a later or unknown start year.
     /// </summary>
     public static List<ExcelExportOccurrence> BuildOccurrences(IEnumerable<StoredEvent> events, DateTime startDate, DateTime endDate)
     {
@@ -23,7 +23,7 @@ internal static class ExcelExportService
         {
             for (int year = startDate.Year; year <= endDate.Year; year++)
             {
-                if (storedEvent.Day > DateTime.DaysInMonth(year, storedEvent.Month))
+                if (storedEvent.Month is < 1 or > 12 || storedEvent.Day < 1 || storedEvent.Day > DateTime.DaysInMonth(year, storedEvent.Month))
                 {
                     continue;
                 }

@@ -26,6 +26,17 @@ public class ReportTests
     }
 
     [Fact]
+    public void AnEventWhoseDateNeverExistsIsLeftOutOfTheReport()
+    {
+        var occurrences = ExcelExportService.BuildOccurrences(
+            new[] { Event("Month 13", 13, 1), Event("Day 0", 3, 0), Event("Real", 3, 1) },
+            new DateTime(2026, 1, 1),
+            new DateTime(2026, 12, 31));
+
+        Assert.Equal(new[] { "Real" }, occurrences.Select(occurrence => occurrence.Name));
+    }
+
+    [Fact]
     public void YearsAreCountedFromTheStartYear()
     {
         var occurrences = ExcelExportService.BuildOccurrences(
