@@ -77,8 +77,8 @@ public partial class LicensingWindow : Window
 
             LicenseKeyTextBox.Clear();
             LicenseKeyTextBox.IsEnabled = false;
-            ActivateTestButton.IsEnabled = false;
-            DeactivateTestButton.IsEnabled = true;
+            ActivateButton.IsEnabled = false;
+            DeactivateButton.IsEnabled = true;
             UpdateLicensedPanel();
 
             // A saved activation file can exist while the application is unlicensed, for example
@@ -104,7 +104,7 @@ public partial class LicensingWindow : Window
                     out var licenceId,
                     out _))
             {
-                DeactivateTestButton.IsEnabled = true;
+                DeactivateButton.IsEnabled = true;
                 UpdateLicensedPanel();
                 ActivationResultText.Text =
                     "Saved perpetual commercial licence is active. Licence ID: " + licenceId;
@@ -124,7 +124,7 @@ public partial class LicensingWindow : Window
                     out var details,
                     out var validationError))
             {
-                DeactivateTestButton.IsEnabled = true;
+                DeactivateButton.IsEnabled = true;
                 UpdateLicensedPanel();
                 ActivationResultText.Text =
                     "The saved DorveTra Software licence is active on this computer." +
@@ -148,7 +148,7 @@ public partial class LicensingWindow : Window
     /// Offline key formats are recognised first. Only a key matching neither format is sent to the
     /// online service.
     /// </summary>
-    private async void ActivateTestButton_Click(object sender, RoutedEventArgs e)
+    private async void ActivateButton_Click(object sender, RoutedEventArgs e)
     {
         var licenseKey = LicenseKeyTextBox.Text.Trim();
 
@@ -220,8 +220,8 @@ public partial class LicensingWindow : Window
                 // the Closing handler blocks closing until it does. The licensed state is never
                 // set here, so Deactivate takes the online path.
                 LicenseKeyTextBox.IsEnabled = false;
-                ActivateTestButton.IsEnabled = false;
-                DeactivateTestButton.IsEnabled = true;
+                ActivateButton.IsEnabled = false;
+                DeactivateButton.IsEnabled = true;
 
                 ActivationResultText.Text =
                     "VELSANOR could not save the activation securely, and automatic cleanup also failed. " +
@@ -240,8 +240,8 @@ public partial class LicensingWindow : Window
         RefreshLicenseInformation();
 
         LicenseKeyTextBox.IsEnabled = false;
-        ActivateTestButton.IsEnabled = false;
-        DeactivateTestButton.IsEnabled = true;
+        ActivateButton.IsEnabled = false;
+        DeactivateButton.IsEnabled = true;
 
         ActivationResultText.Text =
             "VELSANOR activation succeeded and has been securely saved for future starts.";
@@ -282,8 +282,8 @@ public partial class LicensingWindow : Window
 
         LicenseKeyTextBox.Clear();
         LicenseKeyTextBox.IsEnabled = false;
-        ActivateTestButton.IsEnabled = false;
-        DeactivateTestButton.IsEnabled = true;
+        ActivateButton.IsEnabled = false;
+        DeactivateButton.IsEnabled = true;
 
         ActivationResultText.Text =
             "Perpetual commercial licence accepted and securely saved. Licence ID: " + licenceId;
@@ -325,8 +325,8 @@ public partial class LicensingWindow : Window
 
         LicenseKeyTextBox.Clear();
         LicenseKeyTextBox.IsEnabled = false;
-        ActivateTestButton.IsEnabled = false;
-        DeactivateTestButton.IsEnabled = true;
+        ActivateButton.IsEnabled = false;
+        DeactivateButton.IsEnabled = true;
 
         // A null ExpiresUtc means the licence never expires. Otherwise the expiry is shown as a
         // short local date.
@@ -344,7 +344,7 @@ public partial class LicensingWindow : Window
     /// Which deactivation runs depends on LicenseSource. Any source other than the two offline
     /// kinds is treated as an online activation.
     /// </summary>
-    private async void DeactivateTestButton_Click(object sender, RoutedEventArgs e)
+    private async void DeactivateButton_Click(object sender, RoutedEventArgs e)
     {
         // The commercial key is only removed locally. No service is contacted.
         if (LicensingManager.LicenseSource == VELSANORLicenseSource.DorveTraCommercial)
@@ -366,8 +366,8 @@ public partial class LicensingWindow : Window
 
             LicenseKeyTextBox.Clear();
             LicenseKeyTextBox.IsEnabled = true;
-            ActivateTestButton.IsEnabled = true;
-            DeactivateTestButton.IsEnabled = false;
+            ActivateButton.IsEnabled = true;
+            DeactivateButton.IsEnabled = false;
 
             ActivationResultText.Text =
                 "Commercial licence removed from this Windows user. Keep your original key for future reinstallation.";
@@ -380,8 +380,8 @@ public partial class LicensingWindow : Window
             return;
         }
 
-        ActivateTestButton.IsEnabled = false;
-        DeactivateTestButton.IsEnabled = false;
+        ActivateButton.IsEnabled = false;
+        DeactivateButton.IsEnabled = false;
         ActivationResultText.Text = "Deactivating VELSANOR on this computer...";
 
         var result = await LemonSqueezyActivationService.DeactivateAsync(_licenseKey, _instanceId);
@@ -395,7 +395,7 @@ public partial class LicensingWindow : Window
                 Environment.NewLine +
                 "Do not repeat activation until this instance has been accounted for.";
 
-            DeactivateTestButton.IsEnabled = true;
+            DeactivateButton.IsEnabled = true;
             return;
         }
 
@@ -428,8 +428,8 @@ public partial class LicensingWindow : Window
         _activationPersisted = false;
         LicenseKeyTextBox.Clear();
         LicenseKeyTextBox.IsEnabled = true;
-        ActivateTestButton.IsEnabled = true;
-        DeactivateTestButton.IsEnabled = false;
+        ActivateButton.IsEnabled = true;
+        DeactivateButton.IsEnabled = false;
 
         ActivationResultText.Text =
             "VELSANOR was successfully deactivated and has returned to Trial mode." +
@@ -454,8 +454,8 @@ public partial class LicensingWindow : Window
         RefreshLicenseInformation();
         LicenseKeyTextBox.Clear();
         LicenseKeyTextBox.IsEnabled = true;
-        ActivateTestButton.IsEnabled = true;
-        DeactivateTestButton.IsEnabled = false;
+        ActivateButton.IsEnabled = true;
+        DeactivateButton.IsEnabled = false;
         ActivationResultText.Text =
             "The DorveTra Software licence was removed from this computer. VELSANOR has returned to Trial mode.";
     }
@@ -540,8 +540,8 @@ public partial class LicensingWindow : Window
     private void SetActivationControlsEnabled(bool enabled)
     {
         LicenseKeyTextBox.IsEnabled = enabled;
-        ActivateTestButton.IsEnabled = enabled;
-        DeactivateTestButton.IsEnabled = false;
+        ActivateButton.IsEnabled = enabled;
+        DeactivateButton.IsEnabled = false;
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)
