@@ -27,14 +27,15 @@ public partial class ReportPeriodWindow : Window
             MonthComboBox.Items.Add(CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(index));
         }
         // Years run from ten back to twenty ahead. They are stored as boxed ints, which the "is
-        // not int" checks at 287 and 300 rely on.
+        // not int" checks in ContinueButton_Click rely on.
         for (int year = today.Year - 10; year <= today.Year + 20; year++)
         {
             MonthYearComboBox.Items.Add(year);
             YearComboBox.Items.Add(year);
         }
 
-        // SelectedIndex is zero-based and months are one-based; 293 adds the 1 back.
+        // SelectedIndex is zero-based and months are one-based; ContinueButton_Click adds the 1
+        // back.
         MonthComboBox.SelectedIndex = today.Month - 1;
         MonthYearComboBox.SelectedItem = today.Year;
         YearComboBox.SelectedItem = today.Year;

@@ -25,8 +25,8 @@ internal sealed class VELSANORCalendarPaginator : DocumentPaginator
 
     public VELSANORCalendarPaginator(DateTime displayedMonth, IReadOnlyList<StoredEvent> events, double pageWidth, double pageHeight)
     {
-        // Normalized to the first of the month, because the column offset at 104 is taken from
-        // this date's weekday.
+        // Normalized to the first of the month, because the column offset in DrawCalendar is taken
+        // from this date's weekday.
         _month = new DateTime(displayedMonth.Year, displayedMonth.Month, 1);
         _events = events;
         _pageSize = new Size(pageWidth, pageHeight);
