@@ -86,8 +86,7 @@ public partial class SearchEventWindow : Window
 
         foreach (StoredEvent storedEvent in matches)
         {
-            Border card = CreateResultCard(storedEvent);
-            ResultsPanel.Children.Add(card);
+            ResultsPanel.Children.Add(CreateResultCard(storedEvent));
         }
     }
 
@@ -154,7 +153,7 @@ public partial class SearchEventWindow : Window
             Text = startYearLabel + ": " + startYearValue,
             FontSize = 13,
             Foreground = ThemeManager.GetBrush("ThemeBrush5D6D7E"),
-            Margin = new Thickness(18, 2, 0, 0),
+            Margin = new Thickness(0, 0, 0, 8),
             VerticalAlignment = VerticalAlignment.Top
         };
 
@@ -164,9 +163,6 @@ public partial class SearchEventWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right
         };
 
-        // This replaces the margin set above, because the action panel already carries the outer
-        // spacing.
-        startYearText.Margin = new Thickness(0, 0, 0, 8);
         actionPanel.Children.Add(startYearText);
 
         Button editButton = new()

@@ -206,8 +206,7 @@ internal static class ThemeManager
     {
         // A six-digit "#RRGGBB" gets full alpha. For example, "#F3F5F7" gives A=255, R=243, G=245,
         // B=247.
-        var converted = MediaColorConverter.ConvertFromString(color);
-        Application.Current.Resources[key] = new MediaSolidColorBrush((MediaColor)converted);
+        Application.Current.Resources[key] = new MediaSolidColorBrush((MediaColor)MediaColorConverter.ConvertFromString(color));
     }
 
     /// <summary>

@@ -103,11 +103,10 @@ internal sealed class VELSANORCalendarPaginator : DocumentPaginator
             dc.DrawText(heading, new Point(x + Math.Max(4, (columnWidth - heading.Width) / 2), tableTop + Math.Max(2, (DayHeadingHeight - heading.Height) / 2)));
         }
 
-        DateTime first = _month;
         int daysInMonth = DateTime.DaysInMonth(_month.Year, _month.Month);
         // DayOfWeek has Sunday as 0. Adding 6 mod 7 makes Monday column 0 and Sunday column 6,
         // matching _dayHeadings.
-        int firstColumn = ((int)first.DayOfWeek + 6) % 7;
+        int firstColumn = ((int)_month.DayOfWeek + 6) % 7;
 
         // Six rows always suffice. The worst case is a 31-day month starting Sunday: position 6 +
         // 30 = 36, which is row 5.
