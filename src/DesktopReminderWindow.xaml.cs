@@ -153,7 +153,7 @@ public partial class DesktopReminderWindow : Window
             _outlookDays =
                 settings.OutlookDays == 30
                     ? 30
-                    : 7;
+                    : DefaultOutlookDays;
 
             _colorName =
                 settings.ColorName switch
@@ -738,7 +738,7 @@ public partial class DesktopReminderWindow : Window
         public double? Top { get; set; }
 
         public int OutlookDays { get; set; } =
-            7;
+            DefaultOutlookDays;
 
         public string ColorName { get; set; } =
             DefaultColorName;

@@ -18,8 +18,8 @@ internal static class PrintReportService
     /// Fallback page size used when a printable dimension is NaN, infinite, zero or negative. It is
     /// already landscape (width greater than height).
     /// </summary>
-    private const double DefaultPageWidth = 1050;
-    private const double DefaultPageHeight = 720;
+    internal const double DefaultPageWidth = 1050;
+    internal const double DefaultPageHeight = 720;
 
     /// <summary>
     /// The preview paginator uses the default size, not the printer's. Printing goes through

@@ -257,16 +257,16 @@ internal sealed class ReportPrintPreviewWindow : Window
         double pageWidth = page.Size.Width;
         double pageHeight = page.Size.Height;
 
-        // A page that reports NaN, infinite or non-positive dimensions gets a fixed 1050 x 720
-        // size, so the Viewbox always has a finite rectangle to scale.
+        // A page that reports NaN, infinite or non-positive dimensions gets the default 1050 x 720
+        // page size, so the Viewbox always has a finite rectangle to scale.
         if (double.IsNaN(pageWidth) || double.IsInfinity(pageWidth) || pageWidth <= 0)
         {
-            pageWidth = 1050;
+            pageWidth = PrintReportService.DefaultPageWidth;
         }
 
         if (double.IsNaN(pageHeight) || double.IsInfinity(pageHeight) || pageHeight <= 0)
         {
-            pageHeight = 720;
+            pageHeight = PrintReportService.DefaultPageHeight;
         }
 
         // The border outlines the page. The white fill stays when the page has no visual.
