@@ -270,7 +270,7 @@ internal sealed class ReportPrintPreviewWindow : Window
         }
 
         // The border outlines the page. The white fill stays when the page has no visual.
-        Rectangle pageShadow = new()
+        Rectangle pageRectangle = new()
         {
             Width = pageWidth,
             Height = pageHeight,
@@ -284,7 +284,7 @@ internal sealed class ReportPrintPreviewWindow : Window
             // With no stretch and top-left alignment, the visual is painted at its own size from
             // the corner of a rectangle of that same size, so the preview is 1:1 before the
             // Viewbox scales it.
-            pageShadow.Fill = new VisualBrush(page.Visual)
+            pageRectangle.Fill = new VisualBrush(page.Visual)
             {
                 Stretch = Stretch.None,
                 AlignmentX = System.Windows.Media.AlignmentX.Left,
@@ -292,7 +292,7 @@ internal sealed class ReportPrintPreviewWindow : Window
             };
         }
 
-        _viewbox.Child = pageShadow;
+        _viewbox.Child = pageRectangle;
         // The stored index starts at zero, and the display starts at one.
         _pageStatus.Text = $"Page {_currentPageIndex + 1} of {pageCount}";
         _previousButton.IsEnabled = _currentPageIndex > 0;

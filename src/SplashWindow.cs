@@ -17,10 +17,10 @@ namespace VELSANOR;
 public sealed class SplashWindow : Window
 {
     /// <summary>
-    /// Flame X positions are in unscaled art units and are multiplied by S, and several fixed
-    /// offsets are multiples of it, such as 6.67 = 10 × S.
+    /// Flame X positions are in unscaled art units and are multiplied by ArtScale, and several
+    /// fixed offsets are multiples of it, such as 6.67 = 10 × ArtScale.
     /// </summary>
-    private const double S = 0.667;
+    private const double ArtScale = 0.667;
     private const double CanvasW = 426.213;
     private const double CanvasH = 410.205;
 
@@ -94,7 +94,7 @@ public sealed class SplashWindow : Window
                 Effect = new BlurEffect { Radius = 9 }
             };
             // Left edges come to (180 − 36) × 0.667 = 96.048, then 184.092 and 276.138.
-            Canvas.SetLeft(flame, (flameXs[i] - 36) * S);
+            Canvas.SetLeft(flame, (flameXs[i] - 36) * ArtScale);
             Canvas.SetTop(flame, 29.348);
             canvas.Children.Add(flame);
             _flameGlows[i] = flame;
@@ -312,8 +312,8 @@ public sealed class SplashWindow : Window
         {
             BeginTime = TimeSpan.FromSeconds(1.08)
         };
-        // Contact begins at 1.08s, the logo's landing, and the 8.004 peak is 12 × S pixels
-        // downward.
+        // Contact begins at 1.08s, the logo's landing, and the 8.004 peak is 12 × ArtScale
+        // pixels downward.
         AddFrame(cakeMove, 0, 0);
         AddFrame(cakeMove, 6.003, .055);
         AddFrame(cakeMove, 8.004, .10);

@@ -161,18 +161,18 @@ internal sealed class VELSANORCalendarPaginator : DocumentPaginator
                 }
 
                 // Each entry wraps to at most two lines, at least 20 wide.
-                FormattedText render = CreateWrappedText(eventText, regularTypeface, 9.4, Math.Max(20, columnWidth - 10));
+                FormattedText entryText = CreateWrappedText(eventText, regularTypeface, 9.4, Math.Max(20, columnWidth - 10));
                 // If the next entry does not fit, an ellipsis marks the hidden events. Its top is
                 // kept no higher than the first entry line.
-                if (textY + render.Height > bottomLimit)
+                if (textY + entryText.Height > bottomLimit)
                 {
                     FormattedText overflow = CreateText("…", mediumTypeface, 8, null);
                     dc.DrawText(overflow, new Point(x + 5, Math.Max(y + dayNumber.Height + 6, bottomLimit - overflow.Height)));
                     break;
                 }
 
-                dc.DrawText(render, new Point(x + 5, textY));
-                textY += render.Height + 1;
+                dc.DrawText(entryText, new Point(x + 5, textY));
+                textY += entryText.Height + 1;
             }
         }
 
@@ -188,12 +188,12 @@ internal sealed class VELSANORCalendarPaginator : DocumentPaginator
 
     private static FormattedText CreateWrappedText(string text, Typeface typeface, double fontSize, double maximumWidth)
     {
-        FormattedText render = CreateText(text, typeface, fontSize, null);
+        FormattedText formattedText = CreateText(text, typeface, fontSize, null);
         // MaxTextWidth must be positive, so very narrow columns are held at 1.
-        render.MaxTextWidth = Math.Max(1, maximumWidth);
+        formattedText.MaxTextWidth = Math.Max(1, maximumWidth);
         // Text beyond two lines is trimmed.
-        render.MaxLineCount = 2;
-        return render;
+        formattedText.MaxLineCount = 2;
+        return formattedText;
     }
 
     private static FormattedText CreateText(string text, Typeface typeface, double fontSize, Brush? foreground = null)

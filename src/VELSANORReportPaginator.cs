@@ -85,9 +85,8 @@ internal sealed class VELSANORReportPaginator : DocumentPaginator
     {
         _pages.Clear();
 
-        // Every page repeats the same header, so this row height budget applies to all pages, not
-        // only the first.
-        double firstTableHeight = _pageSize.Height - GetBodyTop() - BottomPadding;
+        // Every page repeats the same header, so one row height budget applies to all pages.
+        double tableHeight = _pageSize.Height - GetBodyTop() - BottomPadding;
         int start = 0;
 
         while (start < _occurrences.Count)
@@ -100,7 +99,7 @@ internal sealed class VELSANORReportPaginator : DocumentPaginator
                 double rowHeight = MeasureRowHeight(_occurrences[start + count]);
                 // The first row on a page is always accepted, even if it is taller than the page.
                 // This guarantees progress, but such a row is not split.
-                if (count > 0 && used + rowHeight > firstTableHeight)
+                if (count > 0 && used + rowHeight > tableHeight)
                 {
                     break;
                 }
